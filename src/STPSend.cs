@@ -312,12 +312,14 @@ namespace STPSendLibrary
                     if (p != null)
                     {
                         STPEventEmpViewModel e = p.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
-                        // If the payroll ID is unknown, the item goes onto a new record that is
-                        // never added to the event. The data is lost without any error. This also
+                        // If the payroll ID is unknown, a new record with that ID is added to the
+                        // event, and the employee's details can be added to it later. This also
                         // applies to every add method below that calls Find and then new.
                         if (e == null)
                         {
                             e = new STPEventEmpViewModel();
+                            e.PayeePayrollID = empPayrollID;
+                            p.EventRecords.Add(e);
                         }                        
                         if (e != null)
                         {                              
@@ -371,6 +373,8 @@ namespace STPSendLibrary
                         if (e == null)
                         {
                             e = new STPEventEmpViewModel();
+                            e.PayeePayrollID = empPayrollID;
+                            p.EventRecords.Add(e);
                         }
                         if (e != null)
                         {
@@ -444,6 +448,8 @@ namespace STPSendLibrary
                         if (e == null)
                         {
                             e = new STPEventEmpViewModel();
+                            e.PayeePayrollID = empPayrollID;
+                            p.EventRecords.Add(e);
                         }
                         if (e != null)
                         {                            
@@ -504,6 +510,8 @@ namespace STPSendLibrary
                         if (e == null)
                         {
                             e = new STPEventEmpViewModel();
+                            e.PayeePayrollID = empPayrollID;
+                            p.EventRecords.Add(e);
                         }
                         if (e != null)
                         {
@@ -558,6 +566,8 @@ namespace STPSendLibrary
                         if (e == null)
                         {
                             e = new STPEventEmpViewModel();
+                            e.PayeePayrollID = empPayrollID;
+                            p.EventRecords.Add(e);
                         }
                         if (e != null)
                         {
@@ -612,6 +622,8 @@ namespace STPSendLibrary
                         if (e == null)
                         {                            
                             e = new STPEventEmpViewModel();
+                            e.PayeePayrollID = empPayrollID;
+                            p.EventRecords.Add(e);
                         }
                         if (e != null)
                         {
@@ -667,6 +679,8 @@ namespace STPSendLibrary
                         if (e == null)
                         {
                             e = new STPEventEmpViewModel();
+                            e.PayeePayrollID = empPayrollID;
+                            p.EventRecords.Add(e);
                         }
                         if (e != null)
                         {
@@ -724,6 +738,8 @@ namespace STPSendLibrary
                         if (e == null)
                         {
                             e = new STPEventEmpViewModel();
+                            e.PayeePayrollID = empPayrollID;
+                            p.EventRecords.Add(e);
                         }
                         if (e != null)
                         {
@@ -802,6 +818,8 @@ namespace STPSendLibrary
                         if (e == null)
                         {
                             e = new STPEventEmpViewModel();
+                            e.PayeePayrollID = empPayrollID;
+                            p.EventRecords.Add(e);
                         }
                         if (e != null)
                         {
@@ -865,6 +883,8 @@ namespace STPSendLibrary
                         if (e == null)
                         {
                             e = new STPEventEmpViewModel();
+                            e.PayeePayrollID = empPayrollID;
+                            p.EventRecords.Add(e);
                         }
                         if (e != null)
                         {
@@ -935,6 +955,8 @@ namespace STPSendLibrary
                         if (e == null)
                         {
                             e = new STPEventEmpViewModel();
+                            e.PayeePayrollID = empPayrollID;
+                            p.EventRecords.Add(e);
                         }
                         if (e != null)
                         {
@@ -989,6 +1011,8 @@ namespace STPSendLibrary
                         if (e == null)
                         {
                             e = new STPEventEmpViewModel();
+                            e.PayeePayrollID = empPayrollID;
+                            p.EventRecords.Add(e);
                         }
                         if (e != null)
                         {
@@ -1216,12 +1240,14 @@ namespace STPSendLibrary
             {
                 if (this.STPEvents != null)
                 {
-                    // The predicate compares each item with itself, so it matches the first event
-                    // whatever its ABN. Only that event's employee records are removed.
-                    STPEventViewModel p = this.STPEvents.Find(x => x.OrgABN == x.OrgABN);
-                    if (p != null)
+                    // Every event keeps its employer details but loses its employee records, so
+                    // that they can be added again from the start before the events are resent.
+                    foreach (STPEventViewModel p in this.STPEvents)
                     {
-                        p.EventRecords.Clear();
+                        if (p != null)
+                        {
+                            p.EventRecords.Clear();
+                        }
                     }
                 }
                 return new Tuple<bool, string>(false, "Error Acquiring Token Silently2: " + Environment.NewLine + GetExceptionDetails(ex));

@@ -89,6 +89,11 @@ namespace STPSendLibrary.Tests
             Assert.True(QueueEmployee(stp, ABN, "E1", "Smyth", ref error));
             Assert.Same(first, Assert.Single(stp.STPEvents[0].EventRecords));
             Assert.Equal("Smyth", first.PayeeFamilyName);
+
+            Assert.True(stp.SingleTouchAddPayEventEmployeeWageAmounts(ABN, "E2", 300m, 60m, 0m, 0m, 0m, 0m, 0m, 0m, ref error)
+                && stp.SingleTouchAddPayEventEmployeeAllowance(ABN, "E2", "CD", "Car", 40m, ref error) && QueueEmployee(stp, ABN, "E2", "Jones", ref error), error);
+            STPEventEmpViewModel second = stp.STPEvents[0].EventRecords.Single(x => x.PayeePayrollID == "E2");
+            Assert.Equal(new object[] { "Jones", 300.0, 40.0 }, new object[] { second.PayeeFamilyName, second.PayeeGrossPayments, Assert.Single(second.PayeeAllowances).AllowanceAmount });
         }
 
         [Fact]

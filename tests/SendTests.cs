@@ -84,6 +84,24 @@ namespace STPSendLibrary.Tests
         }
 
         [Fact]
+        public async Task AFailedPostLeavesEveryEventReadyToBeQueuedAgain()
+        {
+            STPSend stp = PayEventTests.Init();
+            string error = "";
+            for (int attempt = 1; attempt <= 2; attempt++)
+            {
+                foreach (string abn in new[] { PayEventTests.ABN, "11111111111" })
+                {
+                    Assert.True(stp.SingleTouchAddPayEvent(abn, "Acme", "001", "BMS1", "G1", 100m, 20m, "PROD", DateTime.Today, DateTime.Today, "TRX1", false, false, true, "Jane Citizen", ref error)
+                        && PayEventTests.QueueEmployee(stp, abn, "E1", "Smith", ref error) && stp.SingleTouchAddPayEventEmployeeDeduction(abn, "E1", "F", 20m, ref error), error);
+                }
+                Tuple<bool, string> sent = await stp.SingleTouchSendMessage();
+                Assert.False(sent.Item1);
+                Assert.Contains("Connection refused", sent.Item2);
+            }
+        }
+
+        [Fact]
         public async Task SendGoesThroughTheProxy()
         {
             STPSend stp = QueueTwoEmployees(PayEventTests.Init("http://stp-gateway.invalid/api/STPEvent", useProxy: true,
