@@ -178,6 +178,7 @@ namespace STPSendLibrary
                         p.PayrollTrxID = payrollTrxID;
                         p.IsUpdate = isUpdate;
                         p.IsFullFileReplacement = isFullFileReplacement;
+                        p.DeclarationAcceptedBy = declarationAcceptedBy;
                         p.EmployerPeriodW1 = (double)w1PeriodAmount;
                         p.EmployerPeriodW2 = (double)w2PeriodAmount;
                         p.ProductID = ProductID;
@@ -1197,9 +1198,7 @@ namespace STPSendLibrary
                         res += "Access Token: " + authResult.AccessToken + Environment.NewLine;
                         this.GlobalMessageT = res;
                     }
-                    // .Result blocks the current thread inside an async method. On a thread with a
-                    // synchronization context, such as a UI thread, this can deadlock.
-                    HttpResponseMessage response = httpClient.PostAsJsonAsync(this.ApiEndPoint, this.STPEvents).Result;
+                    HttpResponseMessage response = await httpClient.PostAsJsonAsync(this.ApiEndPoint, this.STPEvents);
                     res = "Send4 = ";
                     if (authResult != null)
                     {
@@ -1215,7 +1214,7 @@ namespace STPSendLibrary
                         this.STPEvents.Clear();
                     }
 
-                    string responseContent = response.Content.ReadAsStringAsync().Result;
+                    string responseContent = await response.Content.ReadAsStringAsync();
                     if (!response.IsSuccessStatusCode)
                     {
                         // The gateway marks line breaks with "<br/>", and these are turned into
@@ -1409,9 +1408,8 @@ namespace STPSendLibrary
         }
 
         /// <summary>
-        /// Removes every cached account. After the inner try, GlobalMessage is set to "Successfully
-        /// signed out." even when the removal reported an error. result is written only if at least
-        /// one account existed.
+        /// Removes every cached account, and puts in GlobalMessage either "Successfully signed
+        /// out." or the removal's error. result is written only if at least one account existed.
         /// </summary>
         public void SignOut(ref string result)
         {
@@ -1434,7 +1432,10 @@ namespace STPSendLibrary
                         result = "Error signing-out user: " + ex.Message;
                     }
                 }
-                this.GlobalMessage = "Successfully signed out.";
+                else
+                {
+                    this.GlobalMessage = "Successfully signed out.";
+                }
             }
             catch (Exception)
             {
@@ -1446,20 +1447,19 @@ namespace STPSendLibrary
 
         #region Send
         /// <summary>
-        /// This builds its own MSAL client and endpoint from fixed values. It ignores the settings
-        /// given to SingleTouchInit except the proxy and network credentials, and it does not clear
-        /// the queue.
+        /// This builds its own MSAL client and endpoint from fixed values. Of the settings given to
+        /// SingleTouchInit it uses only the client ID, the scopes and the proxy and network
+        /// credentials, and it does not clear the queue.
         /// </summary>
         public async Task Send()
         {
             string ApiEndPoint = "https://sandbox-api.singletouch.com.au/api/STPEvent";
-            string[] ApiScopes = { "YOUR_CLIENT_ID openid" };
-            string ClientId = "YOUR_CLIENT_ID";
+            string[] ApiScopes = this.ApiScopes;
+            string ClientId = this.ClientId;
             string Tenant = "singletouchsandbox.onmicrosoft.com";
             string PolicySignUpSignIn = "B2C_1_singletouch";
-            // BaseAuthority also contains "{tenant1}", which is not replaced here, so that
-            // placeholder stays in the URL.
-            string Authority = BaseAuthority.Replace("{tenant}", Tenant).Replace("{policy}", PolicySignUpSignIn);
+            // "{tenant1}" is the tenant's name without its domain, as in the b2clogin.com host.
+            string Authority = BaseAuthority.Replace("{tenant1}", Tenant.Split('.')[0]).Replace("{tenant}", Tenant).Replace("{policy}", PolicySignUpSignIn);
 
             PublicClientApplication _clientApp = new PublicClientApplication(ClientId, Authority);
             UIBehavior uiBehavior = UIBehavior.SelectAccount;
@@ -1505,8 +1505,8 @@ namespace STPSendLibrary
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
                 httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", authResult.AccessToken);
-                HttpResponseMessage response = httpClient.PostAsJsonAsync(ApiEndPoint, this.STPEvents).Result;
-                string responseContent = response.Content.ReadAsStringAsync().Result;
+                HttpResponseMessage response = await httpClient.PostAsJsonAsync(ApiEndPoint, this.STPEvents);
+                string responseContent = await response.Content.ReadAsStringAsync();
                 if (!response.IsSuccessStatusCode)
                 {
                     string x = $"Send failed: Status: {response.StatusCode} Reason: {response.ReasonPhrase} {GetFriendlyResponse(responseContent)}";
