@@ -1076,10 +1076,8 @@ namespace STPSendLibrary
         /// </summary>
         public async Task<bool> MySingleTouchSendMessage()
         {
-            string result = string.Empty;
             Tuple<bool, string> tup = await this.SingleTouchSendMessage();
-            result = tup.Item2;
-            this.GlobalMessage = result;
+            this.GlobalMessage = tup.Item2;
             return tup.Item1;
         }
 #endregion
@@ -1312,17 +1310,16 @@ namespace STPSendLibrary
             try
             {
                 UIBehavior uiBehavior = UIBehavior.ForceLogin;
-                AuthenticationResult authResult = await this._clientApp.AcquireTokenAsync(this.ApiScopes, GetUserByPolicy(this._clientApp.Users, PolicySignUpSignIn), uiBehavior, string.Empty, null, this.Authority);
+                await this._clientApp.AcquireTokenAsync(this.ApiScopes, GetUserByPolicy(this._clientApp.Users, PolicySignUpSignIn), uiBehavior, string.Empty, null, this.Authority);
             }
             catch (Exception ex)
             {
                 // Adds the first scope, the policy and the authority to the error. An empty
                 // ApiScopes array would throw here.
-                var sss = ApiScopes[0];
+                var firstScope = ApiScopes[0];
                 var error = GetExceptionDetails(ex);
-                var error1 = "";
-                error1 = sss + " | " + PolicySignUpSignIn + " | " + Authority;
-                error = error+ "\r\n\r\n"+ error1;
+                var settings = firstScope + " | " + PolicySignUpSignIn + " | " + Authority;
+                error = error+ "\r\n\r\n"+ settings;
                 return new Tuple<bool, string>(false, error);
             }
             return new Tuple<bool, string>(true, "Successfully signed in");
@@ -1333,10 +1330,8 @@ namespace STPSendLibrary
         /// </summary>
         public async Task<bool> MySignIn2()
         {
-            string result = string.Empty;
             Tuple<bool, string> tup = await this.MySignIn();
-            result = tup.Item2;
-            this.GlobalMessage = result;
+            this.GlobalMessage = tup.Item2;
             return tup.Item1;
         }
 
@@ -1357,8 +1352,7 @@ namespace STPSendLibrary
 
         public bool SendSigninBool()
         {
-            bool x = true;
-            return x;
+            return true;
         }
 
         /// <summary>
@@ -1400,10 +1394,8 @@ namespace STPSendLibrary
 
         public async Task<bool> MyIsSignedIn()
         {
-            string result = string.Empty;
             Tuple<bool, string> tup = await this.IsSignedIn();
-            result = tup.Item2;
-            this.GlobalMessage = result;
+            this.GlobalMessage = tup.Item2;
             return tup.Item1;
         }
 
