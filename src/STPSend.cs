@@ -79,7 +79,7 @@ namespace STPSendLibrary
 
                 // Network auth is switched on just by having a proxy user ID, so the same ID and
                 // password also serve as the network credentials.
-                UseNetworkAuth = (string.IsNullOrEmpty(proxyAuthUserID)) ? false : true;
+                UseNetworkAuth = !string.IsNullOrEmpty(proxyAuthUserID);
                 NwAuthUserID = proxyAuthUserID;
                 NwAuthPassword = proxyAuthPassword;
 
@@ -1147,7 +1147,7 @@ namespace STPSendLibrary
 
                         WebProxy webproxy = new WebProxy(proxy, false)
                         {
-                            UseDefaultCredentials = (string.IsNullOrEmpty(this.ProxyAuthUserID)) ? true : false,
+                            UseDefaultCredentials = string.IsNullOrEmpty(this.ProxyAuthUserID),
                             Credentials = nwCreds
                         };
 
@@ -1155,7 +1155,7 @@ namespace STPSendLibrary
                         {
                             Proxy = webproxy,
                             PreAuthenticate = true,
-                            UseDefaultCredentials = (string.IsNullOrEmpty(this.ProxyAuthUserID)) ? true : false
+                            UseDefaultCredentials = string.IsNullOrEmpty(this.ProxyAuthUserID)
                         };
 
                         // UseNetworkAuth was set from the same proxy user ID in SingleTouchInit.
@@ -1466,14 +1466,14 @@ namespace STPSendLibrary
                     }
                     WebProxy webproxy = new WebProxy(proxy, false)
                     {
-                        UseDefaultCredentials = (string.IsNullOrEmpty(this.ProxyAuthUserID)) ? true : false,
+                        UseDefaultCredentials = string.IsNullOrEmpty(this.ProxyAuthUserID),
                         Credentials = nwCreds
                     };
                     HttpClientHandler httpClientHandler = new HttpClientHandler()
                     {
                         Proxy = webproxy,
                         PreAuthenticate = true,
-                        UseDefaultCredentials = (string.IsNullOrEmpty(this.ProxyAuthUserID)) ? true : false
+                        UseDefaultCredentials = string.IsNullOrEmpty(this.ProxyAuthUserID)
                     };
                     if (this.UseNetworkAuth) {
                         httpClientHandler.Credentials = new NetworkCredential(this.NwAuthUserID, this.NwAuthPassword);
