@@ -1082,7 +1082,7 @@ namespace STPSendLibrary
         }
 #endregion
 
-#region Send Xml String
+#region Send STP Message and Sign In
         /// <summary>
         /// Gets a token, silently if it can and interactively if it must. It then posts every
         /// queued event as JSON and returns whether that worked, plus a readable log.
